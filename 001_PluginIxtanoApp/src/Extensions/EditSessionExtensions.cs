@@ -1,0 +1,16 @@
+using Resto.Front.Api;
+using Resto.Front.Api.Editors;
+using Resto.Front.Api.Extensions;
+
+namespace Plugin.Ixtano.App.Extensions
+{
+    public static class EditSessionExtensions
+    {
+        public static ISubmittedEntities SubmitChanges(this IEditSession editSession, IOperationService operationService = null)
+        {
+            operationService ??= PluginContext.Operations;
+            var editResult = operationService.SubmitChanges(PluginContext.Credentials, editSession);
+            return editResult;
+        }
+    }
+}
