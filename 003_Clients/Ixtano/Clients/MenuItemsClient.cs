@@ -1,0 +1,61 @@
+/*
+ * Ixtano Epos не имеет публичного протокола. Клиент и заглушка сервиса (stubs/Services) договорились:
+ * GET {MenuUrl}/api/menu с заголовком Authorization: Bearer {MenuToken} отвечает объектом
+ * {"<id товара iiko>": {"name", "ikpu", "units", "package_code"}, ...}.
+ */
+using System;
+using System.Collections.Generic;
+using Clients.Ixtano.Interfaces;
+using Clients.Ixtano.Models;
+using LazyCache;
+using Serilog;
+
+namespace Clients.Ixtano.Clients
+{
+    /// <summary>
+    ///     Клиент меню. Полученное меню хранится в кэше приложения под ключом "{MenuUrl}-{MenuToken}"
+    ///     до синхронизации данных.
+    /// </summary>
+    public class MenuItemsClient : IMenuItemsClient
+    {
+        private readonly IIxtanoConfig config;
+        private readonly IAppCache cache;
+
+        /// <summary>
+        ///     Создаёт клиент с настройками Ixtano Epos и кэшем приложения.
+        /// </summary>
+        public MenuItemsClient(IIxtanoConfig config, IAppCache cache)
+        {
+            this.config = config;
+            this.cache = cache;
+        }
+
+        /// <inheritdoc />
+        public ProductDto GetProduct(Guid productId)
+        {
+            var key = $"{config.MenuUrl}-{config.MenuToken}";
+            if (!cache.TryGetValue(key, out Dictionary<Guid, ProductDto> menu))
+            {
+                var url = $"{config.MenuUrl.TrimEnd('/')}/api/menu";
+                try
+                {
+                    menu = JsonHttp.Send<Dictionary<Guid, ProductDto>>("GET", url, null, "Authorization", $"Bearer {config.MenuToken}");
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex, "Не удалось получить меню Ixtano Epos ({Url}): {ErrorMessage}", url, ex.Message);
+                    return null;
+                }
+
+                if (menu == null)
+                {
+                    return null;
+                }
+
+                cache.Add(key, menu);
+            }
+
+            return menu.TryGetValue(productId, out var product) ? product : null;
+        }
+    }
+}
