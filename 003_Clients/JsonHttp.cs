@@ -1,6 +1,9 @@
+using System;
 using System.Net;
 using System.Text;
+using LazyCache;
 using Newtonsoft.Json;
+using Serilog;
 
 namespace Clients
 {
@@ -10,33 +13,54 @@ namespace Clients
     internal static class JsonHttp
     {
         /// <summary>
-        ///     Выполняет запрос и возвращает разобранный ответ. Ошибка HTTP или соединения выбрасывает исключение,
-        ///     его ловит и логирует вызывающий клиент.
+        ///     Выполняет запрос (GET, POST, DELETE) с заголовком авторизации и разбирает ответ. Ошибку HTTP или
+        ///     соединения выбрасывает: её ловит и логирует клиент.
         /// </summary>
-        /// <param name="method">GET, POST или DELETE.</param>
-        /// <param name="url">Адрес.</param>
-        /// <param name="body">Тело (сериализуется в JSON) или null.</param>
-        /// <param name="headerName">Заголовок авторизации.</param>
-        /// <param name="headerValue">Значение заголовка авторизации.</param>
-        public static T Send<T>(string method, string url, object body, string headerName, string headerValue)
+        public static T Send<T>(string method, string url, object body, string authHeader, string authValue)
         {
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
                 client.Headers[HttpRequestHeader.Accept] = "application/json";
-                client.Headers[headerName] = headerValue;
-                string answer;
+                client.Headers[authHeader] = authValue;
                 if (method == "GET")
                 {
-                    answer = client.DownloadString(url);
-                }
-                else
-                {
-                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    answer = client.UploadString(url, method, body == null ? string.Empty : JsonConvert.SerializeObject(body));
+                    return JsonConvert.DeserializeObject<T>(client.DownloadString(url));
                 }
 
-                return JsonConvert.DeserializeObject<T>(answer);
+                client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                var json = body == null ? string.Empty : JsonConvert.SerializeObject(body);
+                return JsonConvert.DeserializeObject<T>(client.UploadString(url, method, json));
             }
+        }
+
+        /// <summary>
+        ///     Возвращает значение из кэша приложения по ключу или получает его GET-запросом с токеном (Bearer) и
+        ///     кладёт в кэш. Ошибку логирует и возвращает null, не кэшируя.
+        /// </summary>
+        public static T GetCached<T>(IAppCache cache, string key, string url, string token)
+            where T : class
+        {
+            if (cache.TryGetValue(key, out T value))
+            {
+                return value;
+            }
+
+            try
+            {
+                value = Send<T>("GET", url, null, "Authorization", $"Bearer {token}");
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Запрос {Url} не выполнен: {ErrorMessage}", url, ex.Message);
+                return null;
+            }
+
+            if (value != null)
+            {
+                cache.Add(key, value);
+            }
+
+            return value;
         }
     }
 }

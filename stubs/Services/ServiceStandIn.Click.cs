@@ -63,9 +63,7 @@ namespace Stubs.Services
             return Reply.Text(404, "Нет такого метода");
         }
 
-        /// <summary>
-        ///     Auth: merchant_user_id:sha1(timestamp + secret_key):timestamp. Допуск по времени не документирован и не проверяется.
-        /// </summary>
+        /// <summary>Auth: merchant_user_id:sha1(timestamp + secret_key):timestamp. Допуск по времени не документирован и не проверяется.</summary>
         private bool ClickAuthorized(string auth)
         {
             var parts = (auth ?? string.Empty).Split(':');
@@ -168,9 +166,7 @@ namespace Stubs.Services
             return Reply.Json(new { error_code = 0, error_note = "Success" });
         }
 
-        /// <summary>
-        ///     Гость открыл ссылку оплаты: платёж по transaction_param (merchant_trans_id) проведён.
-        /// </summary>
+        /// <summary>Гость открыл ссылку оплаты: платёж по transaction_param (merchant_trans_id) проведён.</summary>
         private Reply ClickPay(NameValueCollection query)
         {
             var mti = query["transaction_param"];

@@ -67,12 +67,7 @@ namespace Stubs.Services
                     case "receipts.check":
                         return RpcResult(id, new { state = receipt.State });
                     case "receipts.cancel":
-                        if (receipt.State != 50)
-                        {
-                            receipt.State = 50;
-                            receipt.CancelTime = Now();
-                        }
-
+                        receipt.State = 50;
                         return RpcResult(id, new { receipt = ReceiptJson(receipt) });
                     default:
                         var phone = (string)parameters["phone"];
@@ -109,8 +104,7 @@ namespace Stubs.Services
                 Id = Guid.NewGuid().ToString("N").Substring(0, 24),
                 OrderId = (string)account["order_id"],
                 Amount = amount,
-                Detail = detail,
-                CreateTime = Now()
+                Detail = detail
             };
             lock (sync)
             {
@@ -119,9 +113,7 @@ namespace Stubs.Services
             }
         }
 
-        /// <summary>
-        ///     Гость открыл ссылку оплаты чека: чек оплачен.
-        /// </summary>
+        /// <summary>Гость открыл ссылку оплаты чека: чек оплачен.</summary>
         private Reply PayMePay(string receiptId)
         {
             lock (sync)
@@ -138,7 +130,6 @@ namespace Stubs.Services
                 }
 
                 receipt.State = 4;
-                receipt.PayTime = Now();
                 return Reply.Text(200, $"PayMe: чек на {receipt.Amount / 100m:0.00} сум оплачен");
             }
         }
@@ -146,17 +137,12 @@ namespace Stubs.Services
         private static object ReceiptJson(PayMeReceipt receipt) => new
         {
             _id = receipt.Id,
-            create_time = receipt.CreateTime,
-            pay_time = receipt.PayTime,
-            cancel_time = receipt.CancelTime,
             state = receipt.State,
             amount = receipt.Amount,
             currency = 860,
             account = new[] { new { name = "order_id", value = receipt.OrderId } },
             detail = receipt.Detail
         };
-
-        private static long Now() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
         private static Reply RpcResult(JToken id, object result) => Reply.Json(new { jsonrpc = "2.0", id, result });
 

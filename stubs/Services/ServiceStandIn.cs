@@ -30,9 +30,7 @@ namespace Stubs.Services
         private readonly List<SentSms> smsSent = new List<SentSms>();
         private long lastId = 1000;
 
-        /// <summary>
-        ///     Создаёт заглушку с настройками.
-        /// </summary>
+        /// <summary>Создаёт заглушку с настройками.</summary>
         public ServiceStandIn(ServiceSettings settings)
         {
             this.settings = settings;
@@ -56,9 +54,7 @@ namespace Stubs.Services
         /// <summary>SMS-счета PayMe.</summary>
         public IReadOnlyList<SentSms> SmsSent => Snapshot(smsSent);
 
-        /// <summary>
-        ///     Запускает приём запросов.
-        /// </summary>
+        /// <summary>Запускает приём запросов.</summary>
         public void Start()
         {
             foreach (var port in new[] { settings.ClickPort, settings.PayMePort, settings.IxtanoPort })
@@ -70,17 +66,13 @@ namespace Stubs.Services
             new Thread(Listen) { IsBackground = true }.Start();
         }
 
-        /// <summary>
-        ///     Останавливает приём запросов.
-        /// </summary>
+        /// <summary>Останавливает приём запросов.</summary>
         public void Dispose()
         {
             listener.Close();
         }
 
-        /// <summary>
-        ///     Запуск: Services.exe settings.json (путь DataFile - относительно файла настроек). Работает до Enter.
-        /// </summary>
+        /// <summary>Запуск: Services.exe stubs/data/services.json (путь DataFile - относительно файла настроек). Работает до Enter.</summary>
         public static void Main(string[] args)
         {
             if (args.Length != 1)
@@ -169,20 +161,17 @@ namespace Stubs.Services
             }
         }
 
-        /// <summary>
-        ///     Ответ заглушки.
-        /// </summary>
+        /// <summary>Ответ заглушки.</summary>
         private sealed class Reply
         {
-            public int Status { get; private set; }
-            public string ContentType { get; private set; }
-            public string Body { get; private set; }
+            public int Status;
+            public string ContentType = "text/plain; charset=utf-8";
+            public string Body;
 
             public static Reply Json(object value) =>
                 new Reply { Status = 200, ContentType = "application/json; charset=utf-8", Body = JsonConvert.SerializeObject(value) };
 
-            public static Reply Text(int status, string text) =>
-                new Reply { Status = status, ContentType = "text/plain; charset=utf-8", Body = text };
+            public static Reply Text(int status, string text) => new Reply { Status = status, Body = text };
         }
     }
 }

@@ -47,9 +47,6 @@ namespace Stubs.Services
         /// <summary>state: 0 - создан, 4 - оплачен, 50 - отменён.</summary>
         public int State { get; internal set; }
         public JObject Detail { get; internal set; }
-        public long CreateTime { get; internal set; }
-        public long PayTime { get; internal set; }
-        public long CancelTime { get; internal set; }
     }
 
     /// <summary>SMS-счёт PayMe.</summary>

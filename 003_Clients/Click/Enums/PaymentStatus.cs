@@ -5,19 +5,13 @@ namespace Clients.Click.Enums
     /// </summary>
     public enum PaymentStatus
     {
-        /// <summary>
-        ///     Платёж создан.
-        /// </summary>
+        /// <summary>Платёж создан.</summary>
         Created = 0,
 
-        /// <summary>
-        ///     Платёж в обработке.
-        /// </summary>
+        /// <summary>Платёж в обработке.</summary>
         Processing = 1,
 
-        /// <summary>
-        ///     Платёж успешно проведён.
-        /// </summary>
+        /// <summary>Платёж успешно проведён.</summary>
         Confirmed = 2
     }
 }

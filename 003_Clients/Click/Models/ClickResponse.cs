@@ -7,15 +7,11 @@ namespace Clients.Click.Models
     /// </summary>
     public class ClickResponse
     {
-        /// <summary>
-        ///     Код ошибки.
-        /// </summary>
+        /// <summary>Код ошибки.</summary>
         [JsonProperty("error_code")]
         public int ErrorCode { get; set; }
 
-        /// <summary>
-        ///     Описание ошибки.
-        /// </summary>
+        /// <summary>Описание ошибки.</summary>
         [JsonProperty("error_note")]
         public string ErrorNote { get; set; }
 

@@ -5,9 +5,7 @@ namespace Clients.Click.Models
     /// </summary>
     public class CommissionInfo
     {
-        /// <summary>
-        ///     ИНН.
-        /// </summary>
+        /// <summary>ИНН.</summary>
         public string TIN { get; set; }
     }
 }

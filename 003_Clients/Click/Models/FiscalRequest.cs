@@ -7,19 +7,13 @@ namespace Clients.Click.Models
     /// </summary>
     public class FiscalRequest
     {
-        /// <summary>
-        ///     Сумма, полученная через Click, в тийинах (received_ecash).
-        /// </summary>
+        /// <summary>Сумма, полученная через Click, в тийинах (received_ecash).</summary>
         public int Cash { get; set; }
 
-        /// <summary>
-        ///     Идентификатор платежа в Click.
-        /// </summary>
+        /// <summary>Идентификатор платежа в Click.</summary>
         public string PaymentId { get; set; }
 
-        /// <summary>
-        ///     Позиции чека.
-        /// </summary>
+        /// <summary>Позиции чека.</summary>
         public List<FiscalItem> Items { get; set; }
     }
 }

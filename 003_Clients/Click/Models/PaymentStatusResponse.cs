@@ -8,15 +8,11 @@ namespace Clients.Click.Models
     /// </summary>
     public class PaymentStatusResponse : ClickResponse
     {
-        /// <summary>
-        ///     Идентификатор платежа в Click.
-        /// </summary>
+        /// <summary>Идентификатор платежа в Click.</summary>
         [JsonProperty("payment_id")]
         public string PaymentId { get; set; }
 
-        /// <summary>
-        ///     Статус платежа.
-        /// </summary>
+        /// <summary>Статус платежа.</summary>
         [JsonProperty("payment_status")]
         public PaymentStatus PaymentStatus { get; set; }
     }

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Clients.Ixtano.Interfaces;
 using Clients.Ixtano.Models;
 using LazyCache;
-using Serilog;
 
 namespace Clients.Ixtano.Clients
 {
@@ -33,29 +32,9 @@ namespace Clients.Ixtano.Clients
         /// <inheritdoc />
         public ProductDto GetProduct(Guid productId)
         {
-            var key = $"{config.MenuUrl}-{config.MenuToken}";
-            if (!cache.TryGetValue(key, out Dictionary<Guid, ProductDto> menu))
-            {
-                var url = $"{config.MenuUrl.TrimEnd('/')}/api/menu";
-                try
-                {
-                    menu = JsonHttp.Send<Dictionary<Guid, ProductDto>>("GET", url, null, "Authorization", $"Bearer {config.MenuToken}");
-                }
-                catch (Exception ex)
-                {
-                    Log.Error(ex, "Не удалось получить меню Ixtano Epos ({Url}): {ErrorMessage}", url, ex.Message);
-                    return null;
-                }
-
-                if (menu == null)
-                {
-                    return null;
-                }
-
-                cache.Add(key, menu);
-            }
-
-            return menu.TryGetValue(productId, out var product) ? product : null;
+            var menu = JsonHttp.GetCached<Dictionary<Guid, ProductDto>>(cache, $"{config.MenuUrl}-{config.MenuToken}",
+                $"{config.MenuUrl.TrimEnd('/')}/api/menu", config.MenuToken);
+            return menu != null && menu.TryGetValue(productId, out var product) ? product : null;
         }
     }
 }

@@ -7,7 +7,6 @@ using System;
 using Clients.Ixtano.Interfaces;
 using Clients.Ixtano.Models;
 using LazyCache;
-using Serilog;
 
 namespace Clients.Ixtano.Clients
 {
@@ -32,29 +31,10 @@ namespace Clients.Ixtano.Clients
         /// <inheritdoc />
         public OrganizationDto GetOrganization()
         {
-            var key = $"{config.OrganizationUrl}-{config.TerminalId}-{config.OrganizationToken}";
-            if (cache.TryGetValue(key, out OrganizationDto organization))
-            {
-                return organization;
-            }
-
-            var url = $"{config.OrganizationUrl.TrimEnd('/')}/api/organization?terminalId={Uri.EscapeDataString(config.TerminalId ?? string.Empty)}";
-            try
-            {
-                organization = JsonHttp.Send<OrganizationDto>("GET", url, null, "Authorization", $"Bearer {config.OrganizationToken}");
-            }
-            catch (Exception ex)
-            {
-                Log.Error(ex, "Не удалось получить организацию Ixtano Epos ({Url}): {ErrorMessage}", url, ex.Message);
-                return null;
-            }
-
-            if (organization != null)
-            {
-                cache.Add(key, organization);
-            }
-
-            return organization;
+            return JsonHttp.GetCached<OrganizationDto>(cache,
+                $"{config.OrganizationUrl}-{config.TerminalId}-{config.OrganizationToken}",
+                $"{config.OrganizationUrl.TrimEnd('/')}/api/organization?terminalId={Uri.EscapeDataString(config.TerminalId ?? string.Empty)}",
+                config.OrganizationToken);
         }
     }
 }

@@ -5,29 +5,19 @@ namespace Clients.Ixtano.Interfaces
     /// </summary>
     public interface IIxtanoConfig
     {
-        /// <summary>
-        ///     Адрес сервиса организации.
-        /// </summary>
+        /// <summary>Адрес сервиса организации.</summary>
         string OrganizationUrl { get; }
 
-        /// <summary>
-        ///     Токен сервиса организации.
-        /// </summary>
+        /// <summary>Токен сервиса организации.</summary>
         string OrganizationToken { get; }
 
-        /// <summary>
-        ///     Идентификатор терминала.
-        /// </summary>
+        /// <summary>Идентификатор терминала.</summary>
         string TerminalId { get; }
 
-        /// <summary>
-        ///     Адрес сервиса меню.
-        /// </summary>
+        /// <summary>Адрес сервиса меню.</summary>
         string MenuUrl { get; }
 
-        /// <summary>
-        ///     Токен сервиса меню.
-        /// </summary>
+        /// <summary>Токен сервиса меню.</summary>
         string MenuToken { get; }
     }
 }

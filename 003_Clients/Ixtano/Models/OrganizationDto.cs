@@ -7,9 +7,7 @@ namespace Clients.Ixtano.Models
     /// </summary>
     public class OrganizationDto
     {
-        /// <summary>
-        ///     ИНН.
-        /// </summary>
+        /// <summary>ИНН.</summary>
         [JsonProperty("inn")]
         public string Inn { get; set; }
     }

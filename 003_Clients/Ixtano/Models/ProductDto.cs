@@ -7,27 +7,19 @@ namespace Clients.Ixtano.Models
     /// </summary>
     public class ProductDto
     {
-        /// <summary>
-        ///     Наименование.
-        /// </summary>
+        /// <summary>Наименование.</summary>
         [JsonProperty("name")]
         public string Name { get; set; }
 
-        /// <summary>
-        ///     Код ИКПУ.
-        /// </summary>
+        /// <summary>Код ИКПУ.</summary>
         [JsonProperty("ikpu")]
         public string Ikpu { get; set; }
 
-        /// <summary>
-        ///     Код единицы измерения.
-        /// </summary>
+        /// <summary>Код единицы измерения.</summary>
         [JsonProperty("units")]
         public string Units { get; set; }
 
-        /// <summary>
-        ///     Код упаковки.
-        /// </summary>
+        /// <summary>Код упаковки.</summary>
         [JsonProperty("package_code")]
         public string PackageCode { get; set; }
     }

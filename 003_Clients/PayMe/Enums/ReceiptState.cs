@@ -5,24 +5,16 @@ namespace Clients.PayMe.Enums
     /// </summary>
     public enum ReceiptState
     {
-        /// <summary>
-        ///     Чек создан, ожидает оплаты.
-        /// </summary>
+        /// <summary>Чек создан, ожидает оплаты.</summary>
         New = 0,
 
-        /// <summary>
-        ///     То же, что <see cref="New" />: чек создан и не оплачен.
-        /// </summary>
+        /// <summary>То же, что <see cref="New" />: чек создан и не оплачен.</summary>
         Unpaid = New,
 
-        /// <summary>
-        ///     Чек оплачен.
-        /// </summary>
+        /// <summary>Чек оплачен.</summary>
         Confirmed = 4,
 
-        /// <summary>
-        ///     Чек отменён.
-        /// </summary>
+        /// <summary>Чек отменён.</summary>
         Canceled = 50
     }
 }

@@ -6,14 +6,10 @@ namespace Clients.PayMe.Enums
     /// </summary>
     public enum ReceiptType
     {
-        /// <summary>
-        ///     Оплата.
-        /// </summary>
+        /// <summary>Оплата.</summary>
         Payment = 0,
 
-        /// <summary>
-        ///     Предавторизация.
-        /// </summary>
+        /// <summary>Предавторизация.</summary>
         PreAuthorization = 1
     }
 }

@@ -5,24 +5,16 @@ namespace Clients.PayMe.Interfaces
     /// </summary>
     public interface IPayMeConfig
     {
-        /// <summary>
-        ///     Адрес JSON-RPC API.
-        /// </summary>
+        /// <summary>Адрес JSON-RPC API.</summary>
         string ApiUrl { get; }
 
-        /// <summary>
-        ///     Адрес страницы оплаты (checkout).
-        /// </summary>
+        /// <summary>Адрес страницы оплаты (checkout).</summary>
         string CheckoutUrl { get; }
 
-        /// <summary>
-        ///     Идентификатор кассы.
-        /// </summary>
+        /// <summary>Идентификатор кассы.</summary>
         string Id { get; }
 
-        /// <summary>
-        ///     Ключ кассы.
-        /// </summary>
+        /// <summary>Ключ кассы.</summary>
         string Key { get; }
     }
 }

@@ -22,12 +22,6 @@ namespace Clients.PayMe.Models
     public class RpcAnswer<T>
     {
         /// <summary>
-        ///     Идентификатор запроса.
-        /// </summary>
-        [JsonProperty("id")]
-        public long Id { get; set; }
-
-        /// <summary>
         ///     Результат.
         /// </summary>
         [JsonProperty("result")]

@@ -8,15 +8,11 @@ namespace Clients.PayMe.Models
     /// </summary>
     public class Receipt
     {
-        /// <summary>
-        ///     Идентификатор чека (_id).
-        /// </summary>
+        /// <summary>Идентификатор чека (_id).</summary>
         [JsonProperty("_id")]
         public string Id { get; set; }
 
-        /// <summary>
-        ///     Состояние чека.
-        /// </summary>
+        /// <summary>Состояние чека.</summary>
         [JsonProperty("state")]
         public ReceiptState State { get; set; }
     }

@@ -9,15 +9,11 @@ namespace Clients.PayMe.Models
     /// </summary>
     public class ReceiptDetail
     {
-        /// <summary>
-        ///     Тип фискального чека.
-        /// </summary>
+        /// <summary>Тип фискального чека.</summary>
         [JsonProperty("receipt_type")]
         public ReceiptType ReceiptType { get; set; }
 
-        /// <summary>
-        ///     Позиции чека.
-        /// </summary>
+        /// <summary>Позиции чека.</summary>
         [JsonProperty("items")]
         public List<ReceiptItem> Items { get; set; }
     }

@@ -8,9 +8,7 @@ namespace Clients.PayMe.Models
     /// </summary>
     public class ReceiptResult
     {
-        /// <summary>
-        ///     Чек.
-        /// </summary>
+        /// <summary>Чек.</summary>
         [JsonProperty("receipt")]
         public Receipt Receipt { get; set; }
     }
@@ -20,9 +18,7 @@ namespace Clients.PayMe.Models
     /// </summary>
     public class SendResult
     {
-        /// <summary>
-        ///     Счёт отправлен.
-        /// </summary>
+        /// <summary>Счёт отправлен.</summary>
         [JsonProperty("success")]
         public bool Success { get; set; }
     }
@@ -32,9 +28,7 @@ namespace Clients.PayMe.Models
     /// </summary>
     public class CheckResult
     {
-        /// <summary>
-        ///     Состояние чека.
-        /// </summary>
+        /// <summary>Состояние чека.</summary>
         [JsonProperty("state")]
         public ReceiptState State { get; set; }
     }
