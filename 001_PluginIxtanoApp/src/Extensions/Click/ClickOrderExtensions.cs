@@ -5,7 +5,6 @@ using System.Linq;
 using Resto.Front.Api.Data.Orders;
 
 using Plugin.Ixtano.App.Extensions.Order;
-using Plugin.Ixtano.App.Helpers.Caching;
 using Plugin.Ixtano.App.Exceptions;
 
 using Clients.Click.Models;

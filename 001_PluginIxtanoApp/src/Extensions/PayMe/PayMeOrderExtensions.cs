@@ -77,7 +77,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             catch (Exception ex)
             {
                 Log.Error(ex, ex.Message);
-                throw new FiscalizationException(ex.Message);
+                throw new FiscalizationException(ex.Message, null);
             }
         }
 
@@ -167,7 +167,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             catch (Exception ex)
             {
                 Log.Error(ex, ex.Message);
-                throw new FiscalizationException(ex.Message);
+                throw new FiscalizationException(ex.Message, null);
             }
         }
     }

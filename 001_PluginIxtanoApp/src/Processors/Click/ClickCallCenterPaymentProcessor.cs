@@ -112,7 +112,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                     }
                     try
                     {
-                        deliveryOrder.ToFiscalRequest();
+                        deliveryOrder.ToFiscalRequest("");
                     }
                     catch (FiscalizationException e)
                     {
