@@ -100,6 +100,9 @@ namespace Stubs.Services
                 invoices.Add(invoice);
             }
 
+            Console.WriteLine($"SMS {phone}: http://127.0.0.1:{settings.ClickPort}/services/pay?service_id={settings.ClickServiceId}" +
+                              $"&amount={amount.ToString("0.00", CultureInfo.InvariantCulture)}&transaction_param={Uri.EscapeDataString(mti)}");
+
             return Reply.Json(new { error_code = 0, error_note = "Success", invoice_id = invoice.InvoiceId });
         }
 

@@ -77,6 +77,7 @@ namespace Stubs.Services
                         }
 
                         smsSent.Add(new SentSms { ReceiptId = receipt.Id, Phone = phone });
+                        Console.WriteLine($"SMS {phone}: http://127.0.0.1:{settings.PayMePort}/{receipt.Id}");
                         return RpcResult(id, new { success = true });
                 }
             }
