@@ -93,7 +93,12 @@ namespace Resto.Front.Api.StandIn
             return item;
         }
 
-        public void RemovePayment(IOrder order, IPaymentItem payment) => Change(order.Id, o => o.PaymentItems = o.PaymentItems.Where(p => p.Id != payment.Id).ToList());
+        public void RemovePayment(IOrder order, IPaymentItem payment)
+        {
+            var editSession = CreateEditSession();
+            editSession.DeletePaymentItem(payment, order);
+            SubmitChanges(this, editSession);
+        }
 
         public void RemoveItem(IOrder order, IOrderRootItem item) => Change(order.Id, o => o.RootItems.First(i => i.Id == item.Id).Deleted = true);
 
