@@ -66,6 +66,21 @@ namespace Tests.Plugin
         }
 
         [Fact]
+        public void LineDiscountAndWeightedQuantityCoverTheWholeLine()
+        {
+            var order = harness.Pos.CreateOrder("Плов*2-7000", "Лепёшка*0.5");
+
+            var click = order.ToFiscalRequest("1").Items;
+            Assert.Equal(new[] { 7000000UL, 200000UL }, click.Select(i => i.Price));
+            Assert.Equal(new[] { 700000, 0 }, click.Select(i => i.Discount));
+            Assert.Equal(new[] { 2000UL, 500UL }, click.Select(i => i.Amount));
+
+            var payMe = order.ToDetail(ReceiptType.Payment).Items[0];
+            Assert.Equal(3500000, payMe.Price);
+            Assert.Equal(700000, payMe.Discount);
+        }
+
+        [Fact]
         public void ProductWithoutIkpuOrUnknownToMenuFailsFiscalisation()
         {
             harness.EditIxtanoData(data => data

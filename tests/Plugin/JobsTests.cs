@@ -145,6 +145,12 @@ namespace Tests.Plugin
             WaitFor(() => Stored<PayMePaymentCustomData>(order, "PayMe") != null);
             processor.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, Guid.NewGuid(), Pos, null, Pos, Pos, new DataContext());
             Assert.Equal(50, harness.Services.Receipts.Single().State);
+
+            // Возврат без данных платежа или без ответа PayMe на отмену не проходит.
+            Assert.Throws<PaymentActionCancelledException>(() => processor.ReturnPayment(payment.Sum, Pos.CreateOrder("Плов").Id, payment.Type.Id, Guid.NewGuid(), Pos, null, Pos, Pos, new DataContext()));
+            Assert.Contains("не удалось получить контекст платежа", Pos.Popups.Last());
+            harness.Services.Dispose();
+            Assert.Throws<PaymentActionFailedException>(() => processor.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, Guid.NewGuid(), Pos, null, Pos, Pos, new DataContext()));
         }
 
         [Fact]
@@ -167,6 +173,15 @@ namespace Tests.Plugin
 
             var noPhone = Pos.CreateDeliveryOrder(null, Later, new[] { "Плов" }, "Click КЦ");
             WaitFor(() => ((IDeliveryOrder)Pos.GetOrderById(noPhone.Id)).ProblemComment.Contains("Отсутствует номер телефона"));
+
+            // Оплата удалена, а Click не ответил на отмену: кассир видит ошибку.
+            var second = Pos.CreateDeliveryOrder("998901234567", Later, new[] { "Плов" }, "Click КЦ");
+            WaitFor(() => harness.Services.Invoices.Count == 2);
+            Harness.Pay(PluginContext.MerchantClient.GetPayLink(second.Payments[0].Sum, second.Payments[0].Id.ToString()));
+            WaitFor(() => Stored<ClickPaymentCustomData>(second, "Click КЦ") != null);
+            harness.Services.Dispose();
+            Pos.RemovePayment(second, second.Payments[0]);
+            Assert.Contains(Pos.Messages, m => m.Contains("Не удалось выполнить возврат средств по платежу Click"));
         }
 
         [Fact]
@@ -188,6 +203,15 @@ namespace Tests.Plugin
 
             var noPhone = Pos.CreateDeliveryOrder(null, Later, new[] { "Плов" }, "PayMe КЦ");
             WaitFor(() => ((IDeliveryOrder)Pos.GetOrderById(noPhone.Id)).ProblemComment.Contains("Отсутствует номер телефона"));
+
+            // Оплата удалена, а PayMe не ответил на отмену: кассир видит ошибку.
+            var second = Pos.CreateDeliveryOrder("998901234567", Later, new[] { "Плов" }, "PayMe КЦ");
+            WaitFor(() => harness.Services.SmsSent.Count == 2);
+            Harness.Pay(PluginContext.PayMeConfig.GetPayLink(harness.Services.Receipts.Last().Id));
+            WaitFor(() => Stored<PayMePaymentCustomData>(second, "PayMe КЦ") != null);
+            harness.Services.Dispose();
+            Pos.RemovePayment(second, second.Payments[0]);
+            Assert.Contains(Pos.Messages, m => m.Contains("Не удалось выполнить возврат средств по чеку PayMe"));
         }
 
         [Fact]

@@ -231,7 +231,7 @@ namespace Plugin.Ixtano.App.Workers
                 {
                     //В заказе используется оплата PayMe (или Click) в зале.
                     var customDataOrder =
-                        order.GetExternalData<PayMePaymentCustomData>(hallPaymentType.Id.ToString());
+                        order.GetExternalData<TPaymentCustomData>(hallPaymentType.Id.ToString());
                     if (customDataOrder == null)
                     {
                         //Данная платежная транзакция не оплачена.

@@ -62,7 +62,9 @@ namespace Resto.Front.Api.StandIn
     {
         public IProduct Product { get; set; }
         public decimal Price => Product.Price;
-        public decimal ResultSum => Price * Amount;
+        /// <summary>Скидка на всю строку.</summary>
+        public decimal Discount { get; set; }
+        public decimal ResultSum => Price * Amount - Discount;
         public List<ModifierItem> Modifiers { get; set; }
         public IReadOnlyList<IOrderModifierItem> AssignedModifiers => Modifiers;
         public override IEnumerable<ModifierItem> AllModifiers => Modifiers;
@@ -105,7 +107,7 @@ namespace Resto.Front.Api.StandIn
         public int Revision { get; set; }
         public OrderStatus Status { get; set; }
         public decimal ResultSum => RootItems.Sum(i => i.TotalSum);
-        public decimal FullSum => ResultSum;
+        public decimal FullSum => ResultSum + RootItems.OfType<ProductItem>().Where(i => !i.Deleted).Sum(i => i.Discount);
         public decimal ProcessedPaymentsSum => PaymentItems.Where(p => p.Status == PaymentStatus.Processed).Sum(p => p.Sum);
         public List<RootItem> RootItems { get; set; } = new List<RootItem>();
         public List<PaymentItem> PaymentItems { get; set; } = new List<PaymentItem>();

@@ -77,7 +77,7 @@ namespace Resto.Front.Api.StandIn
         #region Действия кассира
 
         /// <summary>
-        /// Создаёт заказ зала. Позиция: "Блюдо*2+Модификатор+Модификатор", составная: "Половина/Половина+Модификатор";
+        /// Создаёт заказ зала. Позиция: "Блюдо*2-скидка+Модификатор+Модификатор", составная: "Половина/Половина+Модификатор";
         /// продукт-услуга даёт позицию-услугу.
         /// </summary>
         public IOrder CreateOrder(params string[] items) => Add(new Order(), items, new string[0]);
@@ -307,8 +307,10 @@ namespace Resto.Front.Api.StandIn
         {
             var parts = spec.Split('+');
             var halves = parts[0].Split('/');
-            var amountParts = halves[0].Split('*');
+            var discountParts = halves[0].Split('-');
+            var amountParts = discountParts[0].Split('*');
             var amount = amountParts.Length > 1 ? decimal.Parse(amountParts[1], CultureInfo.InvariantCulture) : 1;
+            var discount = discountParts.Length > 1 ? decimal.Parse(discountParts[1], CultureInfo.InvariantCulture) : 0;
             var modifiers = parts.Skip(1).Select(m => new ModifierItem { Product = ProductByName(m), Amount = amount }).ToList();
             var product = ProductByName(amountParts[0]);
             if (halves.Length > 1)
@@ -320,7 +322,7 @@ namespace Resto.Front.Api.StandIn
                 };
             if (product.Service)
                 return new ServiceItem { Service = product, Amount = amount };
-            return new ProductItem { Product = product, Amount = amount, Modifiers = modifiers };
+            return new ProductItem { Product = product, Amount = amount, Discount = discount, Modifiers = modifiers };
         }
 
         private Product ProductByName(string name) =>

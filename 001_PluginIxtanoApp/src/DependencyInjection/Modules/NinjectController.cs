@@ -19,11 +19,13 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
 
         public void ResetModule()
         {
+            Kernel?.Dispose();
             Kernel = new StandardKernel(Module);
         }
 
         public void SetModule(NinjectModule ninjectModule)
         {
+            Kernel?.Dispose();
             Kernel = new StandardKernel(ninjectModule);
         }
 
@@ -37,6 +39,7 @@ namespace Plugin.Ixtano.App.DependencyInjection.Modules
         {
             if (disposing)
             {
+                this.Kernel?.Dispose();
                 this.Module?.Dispose();
             }
         }

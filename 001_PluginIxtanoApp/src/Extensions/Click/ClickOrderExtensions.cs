@@ -73,7 +73,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 }
 
                 var tax = taxPercent.HasValue ? taxPercent.GetValueOrDefault().TryToUInt32Parse() : 0;
-                var discount = (price - (resultSum / amount)).ToTiins();
+                var discount = (price * amount - resultSum).ToTiins();
 
                 var item = new FiscalItem()
                 {
@@ -83,7 +83,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                     Units = clickProduct.Units.TryToUlongParse(),
                     PackageCode = clickProduct.PackageCode,
                     Price = (price * amount).ToTiins().TryToUlongParse(),
-                    Amount = amount.TryToUlongParse() * 1000,
+                    Amount = (amount * 1000).TryToUlongParse(),
                     VATPercent = tax,
                     VAT = GetVatSum((resultSum * 100), tax),
                     CommissionInfo = new CommissionInfo()

@@ -49,6 +49,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
                         catch (Exception ex)
                         {
                             Log.Error(ex, "Не удалось сохранить данные о платеже: {ErrorMessage}", ex.Message);
+                            PluginContext.Operations.AddErrorMessage($"Не удалось сохранить данные о платеже: {ex.Message}", TimeSpan.FromSeconds(10));
                         }
                     });
                     return true;

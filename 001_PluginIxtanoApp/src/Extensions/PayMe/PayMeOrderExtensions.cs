@@ -51,7 +51,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                     throw new FiscalizationException($"Не удалось найти код упаковки по товару {current.Name}.", current);
 
                 int vatPercent = taxPercent.HasValue ? taxPercent.GetValueOrDefault().TryToUInt32Parse() : default;
-                int discount = ((price - resultSum / amount) * 100).TryToUInt32Parse();
+                int discount = ((price * amount - resultSum) * 100).TryToUInt32Parse();
 
                 var receiptItem = new ReceiptItem()
                 {

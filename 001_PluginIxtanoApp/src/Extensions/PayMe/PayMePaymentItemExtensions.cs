@@ -32,7 +32,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                     {
                         try
                         {
-                            var phone = order.GetExternalData<PayMePaymentCustomData>(paymentItem.Id.ToString())?.Phone;
+                            var phone = order.GetExternalData<PayMePaymentCustomData>(paymentItem.Type.Id.ToString())?.Phone;
 
                             if (order is IDeliveryOrder deliveryOrder)
                                 phone = deliveryOrder.Phone;
@@ -42,6 +42,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                         catch (Exception ex)
                         {
                             Log.Error(ex, "Не удалось сохранить данные о платеже: {ErrorMessage}", ex.Message);
+                            PluginContext.Operations.AddErrorMessage($"Не удалось сохранить данные о платеже: {ex.Message}", TimeSpan.FromSeconds(10));
                         }
                     });
                     return true;

@@ -199,8 +199,8 @@ namespace Plugin.Ixtano.App.Processors.Base
                 }
                 else
                 {
-                    Log.Error("{} В заказе найдено больше одного подходящего типа оплаты: {@Types}",
-                        items.Select(x => x.Type.Name));
+                    Log.Error("В заказе {Number} найдено больше одного подходящего типа оплаты: {@Types}",
+                        order.Number, items.Select(x => x.Type.Name));
                 }
             }
             catch (Exception ex)

@@ -90,7 +90,10 @@ namespace Plugin.Ixtano.App.Processors.Click
         /// </summary>
         public override void OnPaymentDeleted(ClickPaymentCustomData customData)
         {
-            PluginContext.MerchantClient.PaymentReversal(customData.PaymentId);
+            if (!PluginContext.MerchantClient.PaymentReversal(customData.PaymentId))
+            {
+                PluginContext.Operations.AddErrorMessage($"Не удалось выполнить возврат средств по платежу Click {customData.PaymentId}.");
+            }
         }
 
         /// <summary>
@@ -144,6 +147,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                 catch (Exception e)
                 {
                     Log.Error(e, e.Message);
+                    deliveryOrder.SetDeliveryProblem(PluginContext.Operations, $"Не удалось провести оплату заказа: {e.Message}");
                 }
             });
         }

@@ -83,7 +83,7 @@ namespace Plugin.Ixtano.App.Processors.Click
             try
             {
                 if (customData == null)
-                    return;
+                    throw new PaymentActionFailedException("При попытке выполнить возврат не удалось получить контекст платежа.");
 
                 if (PluginContext.MerchantClient.PaymentReversal(customData.PaymentId))
                     return;

@@ -82,7 +82,10 @@ namespace Plugin.Ixtano.App.Processors.PayMe
 
         public override void OnPaymentDeleted(PayMePaymentCustomData customData)
         {
-            PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId);
+            if (PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId)?.Data?.Result?.Receipt?.State != ReceiptState.Canceled)
+            {
+                PluginContext.Operations.AddErrorMessage($"Не удалось выполнить возврат средств по чеку PayMe {customData.ReceiptId}.");
+            }
         }
         #endregion
 
@@ -153,6 +156,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                 catch (Exception exception)
                 {
                     Log.Error(exception, exception.Message);
+                    deliveryOrder.SetDeliveryProblem(PluginContext.Operations, $"Не удалось провести оплату заказа: {exception.Message}");
                 }
             }));
         }

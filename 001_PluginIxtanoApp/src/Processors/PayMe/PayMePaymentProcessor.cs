@@ -159,11 +159,11 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                 if (customData == null)
                 {
                     viewManager.ShowErrorPopup("При попытке выполнить возврат не удалось получить контекст платежа.");
-                    return;
+                    throw new PaymentActionCancelledException();
                 }
 
                 var refundResult = PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId)?.Data?.Result?.Receipt;
-                if (refundResult != null && refundResult.State != ReceiptState.Canceled)
+                if (refundResult == null || refundResult.State != ReceiptState.Canceled)
                 {
                     throw new PaymentActionFailedException("Не удалось выполнить возврат средств, повторите запрос позже.");
                 }
@@ -340,6 +340,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                         () =>
                         {
                             exception = new PaymentActionCancelledException();
+                            PluginContext.ReceiptClient.CancelReceipt(customData.ReceiptId);
                             guestQrCodeView?.Dispatcher.Invoke(() => guestQrCodeView?.Model.SetFailState("ОТМЕНА", description, qrValue));
                             PluginContext.ViewSession.Close();
                         },
