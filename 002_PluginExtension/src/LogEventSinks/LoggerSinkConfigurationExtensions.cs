@@ -19,11 +19,11 @@ namespace Plugin.Extension.LogEventSinks
         {
             string message = logEvent.RenderMessage(_formatProvider);
 
-            if (logEvent.Level == LogEventLevel.Error && logEvent.Exception != null)
+            if (logEvent.Level >= LogEventLevel.Error && logEvent.Exception != null)
                 Resto.Front.Api.PluginContext.Log.Error(message, logEvent.Exception);
-            else if (logEvent.Level == LogEventLevel.Error)
+            else if (logEvent.Level >= LogEventLevel.Error)
                 Resto.Front.Api.PluginContext.Log.Error(message);
-            else if (logEvent.Level == LogEventLevel.Information)
+            else if (logEvent.Level <= LogEventLevel.Information)
                 Resto.Front.Api.PluginContext.Log.Info(message);
             else
                 Resto.Front.Api.PluginContext.Log.Warn(message);
