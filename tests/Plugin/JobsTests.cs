@@ -252,6 +252,12 @@ namespace Tests.Plugin
             WaitFor(() => paid.Items.All(i => i.Status == OrderItemStatus.CookingStarted));
             Assert.All(Pos.GetKitchenOrders().Single().Items, i => Assert.Equal(Resto.Front.Api.Data.Kitchen.KitchenOrderItemProcessingStatus.Processing1, i.ProcessingStatus));
             Assert.Equal(OrderItemStatus.Added, unpaid.Items.Single().Status);
+
+            // Следующий заказ с той же ревизией, что у отправленного, тоже уходит в готовку.
+            var next = Pos.CreateDeliveryOrder("998901234567", DateTime.Now.AddMinutes(30), new[] { "Плов" });
+            Pos.AddPayment(next, "Наличные");
+            Assert.Equal(next.Revision, paid.Revision);
+            WaitFor(() => next.Items.All(i => i.Status == OrderItemStatus.CookingStarted));
         }
     }
 }

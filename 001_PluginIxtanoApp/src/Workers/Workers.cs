@@ -49,7 +49,7 @@ namespace Plugin.Ixtano.App.Workers
         /// </summary>
         private IPaymentType clickPaymentType;
 
-        private readonly List<int> handledOrderRevisions = new List<int>();
+        private readonly List<(Guid, int)> handledOrderRevisions = new List<(Guid, int)>();
 
         public override void Elapsed()
         {
@@ -65,7 +65,7 @@ namespace Plugin.Ixtano.App.Workers
                
                 PluginContext.Operations.GetOrders(false)
                     // ищем еще необработанные заказы, как минимум один раз оповещаем
-                    .Where(item => this.handledOrderRevisions.Contains(item.Revision) == false)
+                    .Where(item => this.handledOrderRevisions.Contains((item.Id, item.Revision)) == false)
                     .Where(item => item.Status < OrderStatus.Closed)
                     // фильтруем заказы, которые подходят по условию, что у них остается примерно столько-то до готовки и уже оплачены полностью
                     .Where(CheckTimeToCoocking)
@@ -137,7 +137,7 @@ namespace Plugin.Ixtano.App.Workers
 
                             order.DoKitchenScreenCooking(PluginContext.Operations);
 
-                            handledOrderRevisions.Add(order.Revision);
+                            handledOrderRevisions.Add((order.Id, order.Revision));
                         }
                         catch (NullReferenceException)
                         {
