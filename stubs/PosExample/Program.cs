@@ -30,7 +30,7 @@ namespace Stubs.PosExample
         public static void Main(string[] args)
         {
             var dataDirectory = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine("stubs", "data"));
-            var pluginDirectory = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("001_PluginIxtanoApp", "bin", "Debug", "net48"));
+            var pluginDirectory = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine("Plugin.Ixtano.App", "bin", "Debug", "net48"));
             var settings = JsonConvert.DeserializeObject<ServiceSettings>(File.ReadAllText(Path.Combine(dataDirectory, "services.json")));
             settings.DataFile = Path.Combine(dataDirectory, settings.DataFile);
 

@@ -1,6 +1,6 @@
 /*
  * Stand-in for the Click, PayMe and Ixtano Epos servers. One HttpListener on three 127.0.0.1 ports answers what the
- * plug-in's clients (003_Clients) send, from its own state and from the Ixtano data file; the guest's act of paying
+ * plug-in's clients (Clients) send, from its own state and from the Ixtano data file; the guest's act of paying
  * is a GET of the pay link on the same stand-in. Tests start it in-process; Main starts it from a settings file.
  */
 using System;
