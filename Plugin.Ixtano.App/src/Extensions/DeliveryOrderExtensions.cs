@@ -25,7 +25,7 @@ namespace Plugin.Ixtano.App.Extensions
             Serilog.Log.Information("Для заказа [{0}|{1}] начались попытки уменьшения ожидаемого времени доставки", order.Number, order.Id);
             operationService ??= PluginContext.Operations;
 
-            var polizContext = new Context()
+            var policyContext = new Context()
             {
                 ["OrderNumber"] = order.Number,
             };
@@ -34,14 +34,14 @@ namespace Plugin.Ixtano.App.Extensions
             {
                 order = operationService?.GetDeliveryOrderById(order.Id);
                 removeTime = removeTime == TimeSpan.Zero ? TimeSpan.FromMinutes(300) : removeTime;
-                var newDeliveryDateime = (order.ExpectedDeliverTime - removeTime - DateTime.Now) >= order.Duration
+                var newDeliveryDateTime = (order.ExpectedDeliverTime - removeTime - DateTime.Now) >= order.Duration
                     ? order.ExpectedDeliverTime - removeTime
                     : DateTime.Now + (order.Duration ?? TimeSpan.FromMinutes(40));
 
-                operationService.ChangeDeliveryExpectedDeliverTime(newDeliveryDateime, order, PluginContext.Credentials);
+                operationService.ChangeDeliveryExpectedDeliverTime(newDeliveryDateTime, order, PluginContext.Credentials);
                 operationService.GetDeliveryOrderById(order.Id);
-                Serilog.Log.Information("Ожидаемое время доставки для заказа [{0}|{1}] было уменьшено, новое время доставки: {2}", order.Number, order.Id, newDeliveryDateime);
-            }, polizContext);
+                Serilog.Log.Information("Ожидаемое время доставки для заказа [{0}|{1}] было уменьшено, новое время доставки: {2}", order.Number, order.Id, newDeliveryDateTime);
+            }, policyContext);
         }
 
         public static void AddExpectedDeliveryTime(this IDeliveryOrder order, TimeSpan addTime, IOperationService operationService = null)
@@ -49,7 +49,7 @@ namespace Plugin.Ixtano.App.Extensions
             Serilog.Log.Information("Для заказа [{0}|{1}] начались попытки увеличения ожидаемого времени доставки", order.Number, order.Id);
             operationService ??= PluginContext.Operations;
 
-            var polizContext = new Context()
+            var policyContext = new Context()
             {
                 ["OrderNumber"] = order.Number,
             };
@@ -58,11 +58,11 @@ namespace Plugin.Ixtano.App.Extensions
             {
                 addTime = addTime == TimeSpan.Zero ? TimeSpan.FromMinutes(300) : addTime;
                 order = operationService?.GetDeliveryOrderById(order.Id);
-                var newDeliveryDateime = order.ExpectedDeliverTime.Add(addTime);
-                operationService.ChangeDeliveryExpectedDeliverTime(newDeliveryDateime, order, PluginContext.Credentials);
+                var newDeliveryDateTime = order.ExpectedDeliverTime.Add(addTime);
+                operationService.ChangeDeliveryExpectedDeliverTime(newDeliveryDateTime, order, PluginContext.Credentials);
                 operationService.GetDeliveryOrderById(order.Id);
-                Serilog.Log.Information("Ожидаемое время доставки для заказа [{0}|{1}] было увеличено на {2}, новое время доставки: {3}", order.Number, order.Id, addTime, newDeliveryDateime);
-            }, polizContext);
+                Serilog.Log.Information("Ожидаемое время доставки для заказа [{0}|{1}] было увеличено на {2}, новое время доставки: {3}", order.Number, order.Id, addTime, newDeliveryDateTime);
+            }, policyContext);
         }
     }
 }

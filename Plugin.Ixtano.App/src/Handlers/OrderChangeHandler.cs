@@ -17,18 +17,18 @@ namespace Plugin.Ixtano.App.Handlers
     {
         private readonly IDisposable _subscription;
 
-        private readonly List<IPaymentType> PaymentTypes;
+        private readonly List<IPaymentType> _paymentTypes;
 
 
         internal OrderChangeHandler() 
         {
-            PaymentTypes = new List<IPaymentType>();
-            PaymentTypes.AddRange(PluginContext.Operations.GetClickCallCenterPaymentTypes());
-            PaymentTypes.AddRange(PluginContext.Operations.GetPayMeCallCenterPaymentTypes());
+            _paymentTypes = new List<IPaymentType>();
+            _paymentTypes.AddRange(PluginContext.Operations.GetClickCallCenterPaymentTypes());
+            _paymentTypes.AddRange(PluginContext.Operations.GetPayMeCallCenterPaymentTypes());
 
             var disposable = new CompositeDisposable();
             disposable.Add(PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged));
-            disposable.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(q => q.EventType == Resto.Front.Api.Data.Common.EntityEventType.Created && q.Entity.Payments.Any(p => PaymentTypes.Contains(p.Type))).Subscribe(arg =>
+            disposable.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(q => q.EventType == Resto.Front.Api.Data.Common.EntityEventType.Created && q.Entity.Payments.Any(p => _paymentTypes.Contains(p.Type))).Subscribe(arg =>
             {
                 arg.Entity.AddExpectedDeliveryTime(TimeSpan.FromMinutes(PluginContext.IxtanoPluginConfig.DeliveryWaitingForPaymentInMinutes));
             }));
@@ -138,17 +138,17 @@ namespace Plugin.Ixtano.App.Handlers
                 return $"ItemType: ProductItem, Product: [Id:{orderProduct?.Product?.Id} Name:{orderProduct?.Product?.Name}]";
             }
 
-            if (item is IOrderModifierItem orderModifuer)
+            if (item is IOrderModifierItem orderModifier)
             {
-                return $"ItemType: ModifierItem, Product: [Id:{orderModifuer?.Product?.Id} Name:{orderModifuer?.Product?.Name}]";
+                return $"ItemType: ModifierItem, Product: [Id:{orderModifier?.Product?.Id} Name:{orderModifier?.Product?.Name}]";
             }
 
             if (item is IOrderCompoundItem orderCompound)
             {
                 var itemInfo = $"ItemType: CompoundItem, ";
-                var pr = $"PrimaryProduct: [Id:{orderCompound?.PrimaryComponent?.Product?.Id} Name:{orderCompound?.PrimaryComponent?.Product?.Name}]";
-                var sr = $"SecondaryProduct: [Id:{orderCompound?.SecondaryComponent?.Product?.Id} Name:{orderCompound?.SecondaryComponent?.Product?.Name}]";
-                return itemInfo + pr + sr;
+                var primary = $"PrimaryProduct: [Id:{orderCompound?.PrimaryComponent?.Product?.Id} Name:{orderCompound?.PrimaryComponent?.Product?.Name}]";
+                var secondary = $"SecondaryProduct: [Id:{orderCompound?.SecondaryComponent?.Product?.Id} Name:{orderCompound?.SecondaryComponent?.Product?.Name}]";
+                return itemInfo + primary + secondary;
             }
             return null;
         }

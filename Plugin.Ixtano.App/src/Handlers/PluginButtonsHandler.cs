@@ -25,9 +25,9 @@ namespace Plugin.Ixtano.App.Handlers
 
                 PluginContext.AppCache.Remove(cacheKey);
 
-                var terminalUrl = PluginContext.IxtanoConfig.MenuUrl;
-                var terminalToken = PluginContext.IxtanoConfig.MenuToken;
-                var menuKey = $"{terminalUrl}-{terminalToken}";
+                var menuUrl = PluginContext.IxtanoConfig.MenuUrl;
+                var menuToken = PluginContext.IxtanoConfig.MenuToken;
+                var menuKey = $"{menuUrl}-{menuToken}";
                 
                 PluginContext.AppCache.Remove(menuKey);
             }));

@@ -3,11 +3,11 @@ namespace Plugin.Ixtano.App.Interfaces
     public interface IIxtanoPluginConfig
     {
         /// <summary>
-        /// Время одидания оплаты QR платежа
+        /// Время ожидания оплаты QR платежа
         /// </summary>
         int WaitingForPaymentInMinutes { get; set; }
         /// <summary>
-        /// Время одидания оплаты QR платежа для заказов на доставку
+        /// Время ожидания оплаты QR платежа для заказов на доставку
         /// </summary>
         int DeliveryWaitingForPaymentInMinutes { get; set; }
     }

@@ -4,7 +4,7 @@ using Plugin.Ixtano.App.Interfaces;
 namespace Plugin.Ixtano.App.Models
 {
     /// <summary>
-    ///     Плагиш конфиги для Ixtano.
+    ///     Плагин конфиги для Ixtano.
     /// </summary>
     public class IxtanoPluginConfig : IIxtanoPluginConfig
     {

@@ -9,7 +9,7 @@ namespace Plugin.Ixtano.App.Models
     public sealed class PaymentCustomData<T>
     {
         /// <summary>
-        ///     Дата.
+        ///     Данные.
         /// </summary>
         [JsonProperty("data")] public T Data { get; set; }
     }

@@ -18,10 +18,10 @@ namespace Plugin.Ixtano.App.Workers
     /// <summary>
     /// Отвечает за перевод заказа в статус "Готовим". Проверяет условия для такого перевода и делает это.
     /// </summary>
-    public sealed class TimeToCoockingDetectWorker : BaseWorker
+    public sealed class TimeToCookingDetectWorker : BaseWorker
     {
-        public TimeToCoockingDetectWorker() : base(
-            nameof(TimeToCoockingDetectWorker),
+        public TimeToCookingDetectWorker() : base(
+            nameof(TimeToCookingDetectWorker),
             TimeSpan.FromSeconds(10),
             true,
             Log.Logger
@@ -68,7 +68,7 @@ namespace Plugin.Ixtano.App.Workers
                     .Where(item => this.handledOrderRevisions.Contains((item.Id, item.Revision)) == false)
                     .Where(item => item.Status < OrderStatus.Closed)
                     // фильтруем заказы, которые подходят по условию, что у них остается примерно столько-то до готовки и уже оплачены полностью
-                    .Where(CheckTimeToCoocking)
+                    .Where(CheckTimeToCooking)
                     .ToList()
                     .ForEach(order =>
                     {
@@ -83,13 +83,13 @@ namespace Plugin.Ixtano.App.Workers
                         }
 
                         Serilog.Log.Information("Проверяем, нужно ли отправлять в готовку заказ №{Number} (считается, что он в статусе \"пора готовить\")", order.Number);
-                        var ccPaymentTypeIdsInOrder = order.Payments.Select(item => item.Type.Id);
+                        var paymentTypeIdsInOrder = order.Payments.Select(item => item.Type.Id);
 
                         //PayMe
                         //Проверка на то что об OrderExternalData для типа CallCenter PayMe был перезаписан корректный ReceiptId на основе полученного Payment.Ext 
-                        if (!CheckProceccedCCPaymentType<PayMePaymentCustomData>(
+                        if (!CheckProcessedCCPaymentType<PayMePaymentCustomData>(
                                          this.payMeCallCenterPaymentTypes,
-                                         ccPaymentTypeIdsInOrder,
+                                         paymentTypeIdsInOrder,
                                          order))
                         {
                             Serilog.Log.Information("Заказ {Num}:{Id} содержит не оплаченный Пэйми КЦ, типы оплат на момент проверки: {@Payments}", order.Number, order.Id, order.Payments?.Select(x=>x.Type.Name)?.ToList() ?? new List<string>{"Типы оплат отсутсвуют"});
@@ -99,9 +99,9 @@ namespace Plugin.Ixtano.App.Workers
                         Serilog.Log.Information("Заказ {Num}:{Id} не содержит КЦ типа оплаты Пэйми, либо содержит оплаченный, типы оплат на момент проверки: {@Payments}", order.Number, order.Id, order.Payments?.Select(x => x.Type.Name)?.ToList() ?? new List<string> { "Типы оплат отсутсвуют" });
 
                         //Проверка на то что об OrderExternalData для типа Hall PayMe был перезаписан корректный ReceiptId на основе полученного Payment.Ext 
-                        if (!CheckProceccedHallPaymentType<PayMePaymentCustomData>(
+                        if (!CheckProcessedHallPaymentType<PayMePaymentCustomData>(
                                      this.payMePaymentType,
-                                     ccPaymentTypeIdsInOrder,
+                                     paymentTypeIdsInOrder,
                                      order))
                         {
                             return;
@@ -109,9 +109,9 @@ namespace Plugin.Ixtano.App.Workers
 
                         //Click
                         //Проверка на то что об OrderExternalData для типа CallCenter Click был перезаписан корректный ReceiptId на основе полученного Payment.Ext
-                        if (!CheckProceccedCCPaymentType<ClickPaymentCustomData>(
+                        if (!CheckProcessedCCPaymentType<ClickPaymentCustomData>(
                                          this.clickCallCenterPaymentTypes,
-                                         ccPaymentTypeIdsInOrder,
+                                         paymentTypeIdsInOrder,
                                          order))
                         {
                             Serilog.Log.Information("Заказ {Num}:{Id} содержит не оплаченный Клик КЦ, типы оплат на момент проверки: {@Payments}", order.Number, order.Id, order.Payments?.Select(x => x.Type.Name)?.ToList() ?? new List<string> { "Типы оплат отсутсвуют" });
@@ -121,9 +121,9 @@ namespace Plugin.Ixtano.App.Workers
                         Serilog.Log.Information("Заказ {Num}:{Id} не содержит КЦ типа оплаты Клик, либо содержит оплаченный, типы оплат на момент проверки: {@Payments}", order.Number, order.Id, order.Payments?.Select(x => x.Type.Name)?.ToList() ?? new List<string> { "Типы оплат отсутсвуют" });
 
                         //Проверка на то что об OrderExternalData для типа Hall Click был перезаписан корректный ReceiptId на основе полученного Payment.Ext 
-                        if (!CheckProceccedHallPaymentType<ClickPaymentCustomData>(
+                        if (!CheckProcessedHallPaymentType<ClickPaymentCustomData>(
                                      this.clickPaymentType,
-                                     ccPaymentTypeIdsInOrder,
+                                     paymentTypeIdsInOrder,
                                      order))
                         {
                             return;
@@ -170,7 +170,7 @@ namespace Plugin.Ixtano.App.Workers
         /// <param name="orderPaymentTypeIds">Идентификаторы оплат заказа</param>
         /// <param name="order">Заказ</param>
         /// <returns></returns>
-        private bool CheckProceccedCCPaymentType<TPaymentCustomData>(
+        private bool CheckProcessedCCPaymentType<TPaymentCustomData>(
             IEnumerable<IPaymentType> ccPaymentTypes,
             IEnumerable<Guid> orderPaymentTypeIds,
             IOrder order)
@@ -219,7 +219,7 @@ namespace Plugin.Ixtano.App.Workers
         /// <param name="orderPaymentTypeIds">Идентификаторы оплат заказа</param>
         /// <param name="order">Заказ</param>
         /// <returns></returns>
-        private bool CheckProceccedHallPaymentType<TPaymentCustomData>(
+        private bool CheckProcessedHallPaymentType<TPaymentCustomData>(
             IPaymentType hallPaymentType,
             IEnumerable<Guid> orderPaymentTypeIds,
             IOrder order)
@@ -245,7 +245,7 @@ namespace Plugin.Ixtano.App.Workers
 
         }
 
-        public static bool CheckTimeToCoocking(IOrder order)
+        public static bool CheckTimeToCooking(IOrder order)
         {
             var isFull = order.Payments.Sum(item => item.Sum) >= (order.ResultSum - 10); //РЕВИЗИЯ т.к. передается тип оплаты 100%ая скидка, то приходит фиктивный прием в 0 отсальных типах оплат.
             if (isFull == false)
@@ -266,7 +266,7 @@ namespace Plugin.Ixtano.App.Workers
         public static void Initialize(Stack<IDisposable> subscriptions)
         {
             var disposables = new CompositeDisposable();
-            disposables.Add(new TimeToCoockingDetectWorker());
+            disposables.Add(new TimeToCookingDetectWorker());
             subscriptions.Push(disposables);
         }
     }

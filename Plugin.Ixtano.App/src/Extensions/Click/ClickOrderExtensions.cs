@@ -27,7 +27,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
             {
                 throw new FiscalizationException($"Не удалось найти ИНН по организации.", null);
             }
-            var certPaymentSum = order.GetAmountPaymentType();
+            var certPaymentSum = order.GetCertificatePaymentSum();
             var cash = (order.ResultSum - certPaymentSum).ToTiins();
 
             var items = order.Items
@@ -49,25 +49,25 @@ namespace Plugin.Ixtano.App.Extensions.Click
         {
             try
             {
-                var clickProduct = PluginContext.MenuItemsClient.GetProduct(productId);
+                var ixtanoProduct = PluginContext.MenuItemsClient.GetProduct(productId);
                 var iikoProduct = PluginContext.Operations.GetProductById(productId);
-                if (clickProduct is null)
+                if (ixtanoProduct is null)
                 {
                     throw new FiscalizationException($"Не удалось найти данные по товару {iikoProduct.Name}.", iikoProduct);
                 }
-                if (string.IsNullOrWhiteSpace(clickProduct.Name))
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.Name))
                 {
-                    clickProduct.Name = iikoProduct.Name;
+                    ixtanoProduct.Name = iikoProduct.Name;
                 }
-                if (string.IsNullOrWhiteSpace(clickProduct.Ikpu))
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.Ikpu))
                 {
                     throw new FiscalizationException($"Не удалось найти ИКПУ по товару {iikoProduct.Name}.", iikoProduct);
                 }
-                if (string.IsNullOrWhiteSpace(clickProduct.Units))
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.Units))
                 {
                     throw new FiscalizationException($"Не удалось найти код единицы измерения по товару {iikoProduct.Name}.", iikoProduct);
                 }
-                if (string.IsNullOrWhiteSpace(clickProduct.PackageCode))
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.PackageCode))
                 {
                     throw new FiscalizationException($"Не удалось найти код упаковки по товару {iikoProduct.Name}.", iikoProduct);
                 }
@@ -78,10 +78,10 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 var item = new FiscalItem()
                 {
                     Discount = discount,
-                    Name = clickProduct.Name,
-                    SPIC = clickProduct.Ikpu,
-                    Units = clickProduct.Units.TryToUlongParse(),
-                    PackageCode = clickProduct.PackageCode,
+                    Name = ixtanoProduct.Name,
+                    SPIC = ixtanoProduct.Ikpu,
+                    Units = ixtanoProduct.Units.TryToUlongParse(),
+                    PackageCode = ixtanoProduct.PackageCode,
                     Price = (price * amount).ToTiins().TryToUlongParse(),
                     Amount = (amount * 1000).TryToUlongParse(),
                     VATPercent = tax,
@@ -93,9 +93,9 @@ namespace Plugin.Ixtano.App.Extensions.Click
                 };
                 if (certPaymentSum > 0)
                 {
-                    var allBlockSum = price * amount;
+                    var itemSum = price * amount;
 
-                    item.Other = (certPaymentSum * (allBlockSum / orderSum)).ToTiins();
+                    item.Other = (certPaymentSum * (itemSum / orderSum)).ToTiins();
                     item.VAT = GetVatSum(((resultSum * 100) - item.Other), tax);
                 }
                 return item;

@@ -20,7 +20,7 @@ namespace Plugin.Ixtano.App.Extensions.Order
         /// <summary>
         /// Сумма, покрытая сертификатами (оплатами типа Voucher)
         /// </summary>
-        public static decimal GetAmountPaymentType(this IOrder order)
+        public static decimal GetCertificatePaymentSum(this IOrder order)
         {
             return order.Payments.Where(item => item.Type.Kind == PaymentTypeKind.Voucher).Sum(item => item.Sum);
         }

@@ -16,7 +16,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
     {
         public static ReceiptDetail ToDetail(this IOrder order, ReceiptType receiptType)
         {
-            var certPaymentSum = order.GetAmountPaymentType();
+            var certPaymentSum = order.GetCertificatePaymentSum();
             var list = order.Items
                 .Where(item => !item.Deleted)
                 .SelectMany(item => RootItemToReceiptItem(item, certPaymentSum, order.FullSum))
@@ -36,19 +36,19 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
         {
             try
             {
-                var product = PluginContext.MenuItemsClient.GetProduct(productId);
-                var current = PluginContext.Operations.GetProductById(productId);
-                if (product == null)
-                    throw new FiscalizationException($"Не удалось найти данные по товару {current.Name}.", current);
+                var ixtanoProduct = PluginContext.MenuItemsClient.GetProduct(productId);
+                var iikoProduct = PluginContext.Operations.GetProductById(productId);
+                if (ixtanoProduct == null)
+                    throw new FiscalizationException($"Не удалось найти данные по товару {iikoProduct.Name}.", iikoProduct);
 
-                if (string.IsNullOrWhiteSpace(product.Name))
-                    product.Name = current.Name;
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.Name))
+                    ixtanoProduct.Name = iikoProduct.Name;
 
-                if (string.IsNullOrWhiteSpace(product.Ikpu))
-                    throw new FiscalizationException($"Не удалось найти ИКПУ по товару {current.Name}.", current);
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.Ikpu))
+                    throw new FiscalizationException($"Не удалось найти ИКПУ по товару {iikoProduct.Name}.", iikoProduct);
 
-                if (string.IsNullOrWhiteSpace(product.PackageCode))
-                    throw new FiscalizationException($"Не удалось найти код упаковки по товару {current.Name}.", current);
+                if (string.IsNullOrWhiteSpace(ixtanoProduct.PackageCode))
+                    throw new FiscalizationException($"Не удалось найти код упаковки по товару {iikoProduct.Name}.", iikoProduct);
 
                 int vatPercent = taxPercent.HasValue ? taxPercent.GetValueOrDefault().TryToUInt32Parse() : default;
                 int discount = ((price * amount - resultSum) * 100).TryToUInt32Parse();
@@ -56,17 +56,17 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 var receiptItem = new ReceiptItem()
                 {
                     Discount = discount,
-                    Code = product.Ikpu,
+                    Code = ixtanoProduct.Ikpu,
                     Count = amount.TryToUInt32Parse(),
-                    Title = product.Name,
-                    PackageCode = product.PackageCode,
+                    Title = ixtanoProduct.Name,
+                    PackageCode = ixtanoProduct.PackageCode,
                     Price = price.ToTiins().TryToUInt32Parse(),
                     VatPercent = vatPercent
                 };
                 if (certPaymentSum > decimal.Zero)
                 {
-                    var firstSum = price * amount;
-                    receiptItem.Voucher = (certPaymentSum * (firstSum / orderSum)).ToTiins();
+                    var itemSum = price * amount;
+                    receiptItem.Voucher = (certPaymentSum * (itemSum / orderSum)).ToTiins();
                 }
                 return receiptItem;
             }
@@ -83,22 +83,22 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
 
         private static void DeductionCertificateFromOrder(ref List<ReceiptItem> items, int amountCert)
         {
-            int totalDisplayAmount = items.Where(item => item.Voucher.HasValue).Sum(item => item.Voucher).GetValueOrDefault();
+            int totalVoucher = items.Where(item => item.Voucher.HasValue).Sum(item => item.Voucher).GetValueOrDefault();
 
-            if (amountCert != totalDisplayAmount)
+            if (amountCert != totalVoucher)
             {
                 var itemToCut = items.FindLast(item => item.Voucher > 0);
-                var Amount = itemToCut.Voucher;
+                var voucher = itemToCut.Voucher;
                 var amountToCut = items.Sum(item => item.Voucher) - amountCert;
                 var amountReplaceToCut = amountToCut.TryToUInt32Parse();
-                itemToCut.Voucher = Amount - amountReplaceToCut;
+                itemToCut.Voucher = voucher - amountReplaceToCut;
             }
 
             foreach (var item in items.Where(item => item.Voucher.HasValue))
             {
-                var Amount = item.Voucher;
+                var voucher = item.Voucher;
 
-                if (Amount > 0)
+                if (voucher > 0)
                     item.Discount += item.Voucher;
 
                 item.Voucher = null;

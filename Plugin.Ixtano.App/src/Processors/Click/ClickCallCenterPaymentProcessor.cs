@@ -128,7 +128,7 @@ namespace Plugin.Ixtano.App.Processors.Click
 
                     if (!PluginContext.MerchantClient.CreateInvoice(
                         phone,
-                        paymentItem.Sum - deliveryOrder.GetAmountPaymentType(),
+                        paymentItem.Sum - deliveryOrder.GetCertificatePaymentSum(),
                         paymentItem.Id.ToString()))
                     {
                         deliveryOrder.SetDeliveryProblem(PluginContext.Operations, "Не удалось провести оплату заказа, попробуйте еще раз или выберите другой тип оплаты.");

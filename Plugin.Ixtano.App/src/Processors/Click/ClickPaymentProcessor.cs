@@ -119,7 +119,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                 customData = context.GetCustomData<PaymentCustomData<ClickPaymentCustomData>>();
                 if (!string.IsNullOrWhiteSpace(customData?.Data?.Phone))
                 {
-                    if (PluginContext.MerchantClient.CreateInvoice(customData.Data.Phone, order.ResultSum - order.GetAmountPaymentType(), paymentItem.Id.ToString()))
+                    if (PluginContext.MerchantClient.CreateInvoice(customData.Data.Phone, order.ResultSum - order.GetCertificatePaymentSum(), paymentItem.Id.ToString()))
                     {
                         PluginContext.Operations.AddNotificationMessage($"Ссылка для оплаты была отправлена на номер: {customData.Data.Phone}.", TimeSpan.FromSeconds(5));
                         return new ClickPaymentCustomData()
@@ -191,7 +191,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                         }
                         catch (Exception ex)
                         {
-                            Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", ex.Message);
+                            Log.Information("Гостевое окно не удалось вывести: {ErrorMessage}", ex.Message);
                         }
                     });
                     Action onSuccess = () =>
@@ -206,8 +206,8 @@ namespace Plugin.Ixtano.App.Processors.Click
                         guestQrCodeView?.Dispatcher.Invoke(() => guestQrCodeView?.Model.SetFailState("ОТМЕНА", description, qrValue));
                         PluginContext.ViewSession.Close();
                     };
-                    Func<bool> chechClickPayResult = () => paymentItem.CheckClickPay(customData, order, PluginContext.Operations);
-                    return WaitPayView.Generator(title, message, onLoaded, onSuccess, onClose, chechClickPayResult);
+                    Func<bool> checkClickPayResult = () => paymentItem.CheckClickPay(customData, order, PluginContext.Operations);
+                    return WaitPayView.Generator(title, message, onLoaded, onSuccess, onClose, checkClickPayResult);
                 });
 
                 Task.Run(() =>
@@ -268,10 +268,10 @@ namespace Plugin.Ixtano.App.Processors.Click
                 string phone = null;
                 PluginContext.ViewSession.ShowView(() =>
                 {
-                    return PhoneKeyboardView.Generator("CLICK", "Введите номер телефона для отправки ссылки на оплату", arg1 =>
+                    return PhoneKeyboardView.Generator("CLICK", "Введите номер телефона для отправки ссылки на оплату", enteredPhone =>
                     {
                         exception = null;
-                        phone = arg1;
+                        phone = enteredPhone;
                         PluginContext.ViewSession.Close();
                     }, () =>
                     {

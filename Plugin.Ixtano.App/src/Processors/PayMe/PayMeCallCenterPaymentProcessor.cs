@@ -128,7 +128,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                         return;
                     }
 
-                    var responseCreate = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum - deliveryOrder.GetAmountPaymentType(), deliveryOrder.ToDetail(ReceiptType.Payment));
+                    var responseCreate = PluginContext.ReceiptClient.CreateReceipt(deliveryOrder.Id.ToString(), paymentItem.Sum - deliveryOrder.GetCertificatePaymentSum(), deliveryOrder.ToDetail(ReceiptType.Payment));
                     var receipt = responseCreate?.Data?.Result?.Receipt;
                     if (receipt?.State != ReceiptState.New)
                     {

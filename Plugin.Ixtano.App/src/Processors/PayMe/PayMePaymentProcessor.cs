@@ -221,7 +221,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
             {
                 var isPhoneExist = !string.IsNullOrWhiteSpace(customData?.Data?.Phone);
                 var resultReceipt = PluginContext.ReceiptClient.CreateReceipt(order.Id.ToString(),
-                               order.ResultSum - order.GetAmountPaymentType(), order.ToDetail(ReceiptType.PreAuthorization))
+                               order.ResultSum - order.GetCertificatePaymentSum(), order.ToDetail(ReceiptType.PreAuthorization))
                            ?.Data?.Result?.Receipt;
                 if (resultReceipt?.State == ReceiptState.Unpaid)
                 {
@@ -327,7 +327,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                                 }
                                 catch (Exception e)
                                 {
-                                    Log.Information("Гостевое окно не удалось вывести: {ErrorMEssage}", e.Message);
+                                    Log.Information("Гостевое окно не удалось вывести: {ErrorMessage}", e.Message);
                                 }
                             });
                         },
@@ -399,10 +399,10 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                 Exception exception = new PaymentActionCancelledException();
                 string phone = null;
 
-                PluginContext.ViewSession.ShowView(() => PhoneKeyboardView.Generator("PAYME", "Введите номер телефона для отправки ссылки на оплату", arg =>
+                PluginContext.ViewSession.ShowView(() => PhoneKeyboardView.Generator("PAYME", "Введите номер телефона для отправки ссылки на оплату", enteredPhone =>
                 {
                     exception = null;
-                    phone = arg;
+                    phone = enteredPhone;
                     PluginContext.ViewSession.Close();
                 }, () =>
                 {
