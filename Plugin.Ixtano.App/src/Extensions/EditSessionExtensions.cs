@@ -9,8 +9,7 @@ namespace Plugin.Ixtano.App.Extensions
         public static ISubmittedEntities SubmitChanges(this IEditSession editSession, IOperationService operationService = null)
         {
             operationService ??= PluginContext.Operations;
-            var editResult = operationService.SubmitChanges(PluginContext.Credentials, editSession);
-            return editResult;
+            return operationService.SubmitChanges(PluginContext.Credentials, editSession);
         }
     }
 }

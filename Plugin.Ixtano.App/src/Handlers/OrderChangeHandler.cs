@@ -6,6 +6,7 @@ using System.Reactive.Linq;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Click;
 using Plugin.Ixtano.App.Extensions.PayMe;
+using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using IDeliveryOrder = Resto.Front.Api.Data.Orders.IDeliveryOrder;
@@ -28,7 +29,7 @@ namespace Plugin.Ixtano.App.Handlers
 
             var disposable = new CompositeDisposable();
             disposable.Add(PluginContext.Notifications.OrderChanged.Subscribe(OnOrderChanged));
-            disposable.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(q => q.EventType == Resto.Front.Api.Data.Common.EntityEventType.Created && q.Entity.Payments.Any(p => _paymentTypes.Contains(p.Type))).Subscribe(arg =>
+            disposable.Add(PluginContext.Notifications.DeliveryOrderChanged.Where(q => q.EventType == EntityEventType.Created && q.Entity.Payments.Any(p => _paymentTypes.Contains(p.Type))).Subscribe(arg =>
             {
                 arg.Entity.AddExpectedDeliveryTime(TimeSpan.FromMinutes(PluginContext.IxtanoPluginConfig.DeliveryWaitingForPaymentInMinutes));
             }));
@@ -39,7 +40,7 @@ namespace Plugin.Ixtano.App.Handlers
         /// <summary>
         /// Логирует изменения в заказе
         /// </summary>
-        private void OnOrderChanged(Resto.Front.Api.Data.Common.EntityChangedEventArgs<Resto.Front.Api.Data.Orders.IOrder> arg)
+        private void OnOrderChanged(EntityChangedEventArgs<IOrder> arg)
         {
             try
             {
@@ -145,7 +146,7 @@ namespace Plugin.Ixtano.App.Handlers
 
             if (item is IOrderCompoundItem orderCompound)
             {
-                var itemInfo = $"ItemType: CompoundItem, ";
+                var itemInfo = "ItemType: CompoundItem, ";
                 var primary = $"PrimaryProduct: [Id:{orderCompound?.PrimaryComponent?.Product?.Id} Name:{orderCompound?.PrimaryComponent?.Product?.Name}]";
                 var secondary = $"SecondaryProduct: [Id:{orderCompound?.SecondaryComponent?.Product?.Id} Name:{orderCompound?.SecondaryComponent?.Product?.Name}]";
                 return itemInfo + primary + secondary;

@@ -47,32 +47,32 @@ namespace Plugin.Ixtano.App.Handlers
         
         private void CheckUnpayClick((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
         {
-            var clickPaymentItems = arg.Item1.Payments.Where(item => arg.Item3.GetClickCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
+            var clickPaymentItems = arg.order.Payments.Where(item => arg.op.GetClickCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
             if (clickPaymentItems.Count > 1)
             {
-                arg.Item4.ShowErrorPopup($"Платежи {string.Join(",", clickPaymentItems.Select(x => $"'{x.Type.Name}'"))} несовместимы.");
+                arg.vm.ShowErrorPopup($"Платежи {string.Join(",", clickPaymentItems.Select(x => $"'{x.Type.Name}'"))} несовместимы.");
                 throw new OperationCanceledException();
             }
 
-            if (clickPaymentItems.Any(item => !item.PaymentClickCompleted(arg.Item1)))
+            if (clickPaymentItems.Any(item => !item.PaymentClickCompleted(arg.order)))
             {
-                arg.Item4.ShowErrorPopup($"В заказе присутствуют не оплаченный платеж '{clickPaymentItems.FirstOrDefault()?.Type?.Name}'.");
+                arg.vm.ShowErrorPopup($"В заказе присутствуют не оплаченный платеж '{clickPaymentItems.FirstOrDefault()?.Type?.Name}'.");
                 throw new OperationCanceledException();
             }
         }
 
         private void CheckUnpayPayMe((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
         {
-            var paymeItems = arg.Item1.Payments.Where(item => arg.Item3.GetPayMeCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
+            var paymeItems = arg.order.Payments.Where(item => arg.op.GetPayMeCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
             if (paymeItems.Count > 1)
             {
-                arg.Item4.ShowErrorPopup($"Платежи {string.Join(",", paymeItems.Select(x => $"'{x.Type.Name}'"))} несовместимы.");
+                arg.vm.ShowErrorPopup($"Платежи {string.Join(",", paymeItems.Select(x => $"'{x.Type.Name}'"))} несовместимы.");
                 throw new OperationCanceledException();
             }
 
-            if (paymeItems.Any(item => !item.PaymentPayMeCompleted(arg.Item1)))
+            if (paymeItems.Any(item => !item.PaymentPayMeCompleted(arg.order)))
             {
-                arg.Item4.ShowErrorPopup($"В заказе присутствуют не оплаченный платеж {paymeItems.FirstOrDefault()?.Type?.Name}.");
+                arg.vm.ShowErrorPopup($"В заказе присутствуют не оплаченный платеж {paymeItems.FirstOrDefault()?.Type?.Name}.");
                 throw new OperationCanceledException();
             }
         }

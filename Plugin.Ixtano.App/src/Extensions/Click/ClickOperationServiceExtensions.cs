@@ -16,7 +16,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
             {
                 return operationService
                     .GetPaymentTypes()
-                    .First(item => operationService.GetPaymentSystemKey(item) == "clickpay");
+                    .First(item => operationService.GetPaymentSystemKey(item) == ClickPaymentProcessor.PaymentKey);
             }
             catch (Exception ex)
             {

@@ -21,11 +21,11 @@ namespace Plugin.Ixtano.App.Extensions.Click
             var organization = PluginContext.OrganizationClient.GetOrganization();
             if (organization is null)
             {
-                throw new FiscalizationException($"Не удалось найти данные по организации. Проверьте конфигурацию системы Epos.", null);
+                throw new FiscalizationException("Не удалось найти данные по организации. Проверьте конфигурацию системы Epos.", null);
             }
             else if (string.IsNullOrWhiteSpace(organization.Inn))
             {
-                throw new FiscalizationException($"Не удалось найти ИНН по организации.", null);
+                throw new FiscalizationException("Не удалось найти ИНН по организации.", null);
             }
             var certPaymentSum = order.GetCertificatePaymentSum();
             var cash = (order.ResultSum - certPaymentSum).ToTiins();
@@ -113,7 +113,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
 
         private static decimal GetVatSum(decimal sum, decimal tax)
         {
-            return sum / (100 + Convert.ToDecimal(tax)) * Convert.ToDecimal(tax);
+            return sum / (100 + tax) * tax;
         }
 
         private static FiscalItem ModifierItemToFiscalItem(IOrderModifierItem item, OrganizationDto organization, decimal certPaymentSum, decimal orderSum)
@@ -129,7 +129,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
         {
             var items = productItem.AssignedModifiers.Select(item => ModifierItemToFiscalItem(item, organization, certPaymentSum, orderSum));
             var root = new List<FiscalItem> { ProductToFiscalItem(productItem.Product.Id, productItem.Product.Price, productItem.ResultSum, productItem.Product.TaxPercent, productItem.Amount, certPaymentSum, orderSum, organization) };
-            return root.Union(items).AsEnumerable();
+            return root.Union(items);
         }
 
         private static IEnumerable<FiscalItem> CompoundItemToFiscalItems(IOrderCompoundItem compoundItem, OrganizationDto organization, decimal certPaymentSum, decimal orderSum)
@@ -154,7 +154,7 @@ namespace Plugin.Ixtano.App.Extensions.Click
 
         private static IEnumerable<FiscalItem> ServiceItemToFiscalItems(IOrderServiceItem serviceItem, OrganizationDto organization, decimal certPaymentSum, decimal orderSum)
         {
-            return new List<FiscalItem>() { ProductToFiscalItem(serviceItem.Service.Id, serviceItem.Service.Price, serviceItem.ResultSum, serviceItem.Service.TaxPercent, decimal.One, certPaymentSum, orderSum, organization) }.AsEnumerable();
+            return new List<FiscalItem>() { ProductToFiscalItem(serviceItem.Service.Id, serviceItem.Service.Price, serviceItem.ResultSum, serviceItem.Service.TaxPercent, decimal.One, certPaymentSum, orderSum, organization) };
         }
 
         private static IEnumerable<FiscalItem> RootItemToFiscalItems(IOrderRootItem orderItem, OrganizationDto organization, decimal certPaymentSum, decimal orderSum)

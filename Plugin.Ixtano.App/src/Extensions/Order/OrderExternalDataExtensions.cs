@@ -2,7 +2,6 @@ using Plugin.Ixtano.App.Models;
 using Polly;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
-using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Serilog;
 using System;
@@ -93,15 +92,15 @@ namespace Plugin.Ixtano.App.Extensions.Order
                 return null;
 
             order = order.GetCurrentVersion();
-            var _externalData = new OrderExternalData<T>() { Data = data };
-            var value = _externalData.ToJson();
+            var externalData = new OrderExternalData<T>() { Data = data };
+            var value = externalData.ToJson();
 
             var editSession = operationService.CreateEditSession();
-            editSession.AddOrderExternalData(key, value, true, (IOrderStub)order);
+            editSession.AddOrderExternalData(key, value, true, order);
             editSession.SubmitChanges(operationService);
 
-            Log.Information("Set external data to order {OrderNum}:{OrderId} key:{Key} data:{@Data}", order.Number, order.Id, key, _externalData);
-            return _externalData;
+            Log.Information("Set external data to order {OrderNum}:{OrderId} key:{Key} data:{@Data}", order.Number, order.Id, key, externalData);
+            return externalData;
         }
 
         public static T GetExternalData<T>(this IOrder order, string key)

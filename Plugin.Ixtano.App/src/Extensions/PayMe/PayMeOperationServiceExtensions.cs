@@ -16,7 +16,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             {
                 return operationService
                     .GetPaymentTypes()
-                    .First(item => operationService.GetPaymentSystemKey(item) == "paymepay");
+                    .First(item => operationService.GetPaymentSystemKey(item) == PayMePaymentProcessor.PaymentKey);
             }
             catch (Exception ex)
             {

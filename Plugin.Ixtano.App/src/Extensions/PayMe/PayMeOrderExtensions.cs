@@ -23,7 +23,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
                 .Where(item => item?.Price > 0)
                 .Where(item => item != null)
                 .ToList();
-            DeductionCertificateFromOrder(ref list, certPaymentSum.ToTiins());
+            DeductionCertificateFromOrder(list, certPaymentSum.ToTiins());
 
             return new ReceiptDetail()
             {
@@ -81,7 +81,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
             }
         }
 
-        private static void DeductionCertificateFromOrder(ref List<ReceiptItem> items, int amountCert)
+        private static void DeductionCertificateFromOrder(List<ReceiptItem> items, int amountCert)
         {
             int totalVoucher = items.Where(item => item.Voucher.HasValue).Sum(item => item.Voucher).GetValueOrDefault();
 
@@ -117,13 +117,12 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
         {
             var modifiers = productItem.AssignedModifiers.Select(item => ModifierItemToReceiptItem(item, certPaymentSum, orderSum));
             return new List<ReceiptItem>() { ProductToReceiptItem(productItem.Product.Id, productItem.Product.Price, productItem.ResultSum, productItem.Product.TaxPercent, productItem.Amount, certPaymentSum, orderSum) }
-                .Union(modifiers)
-                .AsEnumerable();
+                .Union(modifiers);
         }
 
         private static IEnumerable<ReceiptItem> CompoundItemToReceiptItem(IOrderCompoundItem compoundItem, decimal certPaymentSum, decimal orderSum)
         {
-            var items = new List<ReceiptItem>() as IEnumerable<ReceiptItem>;
+            IEnumerable<ReceiptItem> items = new List<ReceiptItem>();
             if (compoundItem.PrimaryComponent != null)
                 items = items
                     .Append(ProductToReceiptItem(compoundItem.PrimaryComponent.Product.Id, compoundItem.PrimaryComponent.Product.Price, compoundItem.PrimaryComponent.ResultSum, compoundItem.PrimaryComponent.Product.TaxPercent, compoundItem.Amount, certPaymentSum, orderSum))
@@ -141,8 +140,7 @@ namespace Plugin.Ixtano.App.Extensions.PayMe
 
         private static IEnumerable<ReceiptItem> ServiceItemToReceiptItem(IOrderServiceItem serviceItem, decimal certPaymentSum, decimal orderSum)
         {
-            return new List<ReceiptItem>() { ProductToReceiptItem(serviceItem.Service.Id, serviceItem.Service.Price, serviceItem.ResultSum, serviceItem.Service.TaxPercent, decimal.One, certPaymentSum, orderSum) }
-                .AsEnumerable();
+            return new List<ReceiptItem>() { ProductToReceiptItem(serviceItem.Service.Id, serviceItem.Service.Price, serviceItem.ResultSum, serviceItem.Service.TaxPercent, decimal.One, certPaymentSum, orderSum) };
         }
 
         private static IEnumerable<ReceiptItem> RootItemToReceiptItem(IOrderRootItem orderItem, decimal certPaymentSum, decimal orderSum)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Plugin.Ixtano.App.Exceptions;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Extensions.Click;
@@ -102,7 +103,7 @@ namespace Plugin.Ixtano.App.Processors.Click
         /// </summary>
         private void ClickPay(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem)
         {
-            System.Threading.Tasks.Task.Run(() =>
+            Task.Run(() =>
             {
                 try
                 {
@@ -158,12 +159,7 @@ namespace Plugin.Ixtano.App.Processors.Click
         private bool PayWait(IDeliveryOrder deliveryOrder,
             IPaymentItem paymentItem)
         {
-            var result = Plugin.Ixtano.App.Extensions.PolicyExtension.GetRetryPolicy().Execute(() =>
-                {
-                    return paymentItem.CheckClickPay(null, deliveryOrder, PluginContext.Operations);
-                });
-
-            return result;
+            return PolicyExtension.GetRetryPolicy().Execute(() => paymentItem.CheckClickPay(null, deliveryOrder, PluginContext.Operations));
         }
     }
 }

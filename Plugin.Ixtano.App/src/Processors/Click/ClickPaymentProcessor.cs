@@ -133,7 +133,7 @@ namespace Plugin.Ixtano.App.Processors.Click
                     }
                 }
 
-                PluginContext.Operations.AddNotificationMessage($"Оплата применена без номера телефона.", TimeSpan.FromSeconds(5));
+                PluginContext.Operations.AddNotificationMessage("Оплата применена без номера телефона.", TimeSpan.FromSeconds(5));
                 var value = PluginContext.MerchantClient.GetPayLink(paymentItem.Sum, paymentItem.Id.ToString());
                 var print = new XElement("left",
                     new XElement("split", "Для заказа номер телефона не был указан."),
@@ -171,8 +171,8 @@ namespace Plugin.Ixtano.App.Processors.Click
                 string description = "Отсканируйте QR-код для\u00A0оплаты Click";
                 PluginContext.ViewSession.ShowView(() =>
                 {
-                    string title = $"CLICK";
-                    string message = $"Ожидание оплаты гостя";
+                    string title = "CLICK";
+                    string message = "Ожидание оплаты гостя";
                     Action<System.Windows.Window> onLoaded = (view) => view.Dispatcher.Invoke(() =>
                     {
                         try
@@ -264,7 +264,7 @@ namespace Plugin.Ixtano.App.Processors.Click
         {
             try
             {
-                System.Exception exception = new PaymentActionCancelledException();
+                Exception exception = new PaymentActionCancelledException();
                 string phone = null;
                 PluginContext.ViewSession.ShowView(() =>
                 {

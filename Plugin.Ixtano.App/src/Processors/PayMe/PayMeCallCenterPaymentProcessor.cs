@@ -14,8 +14,6 @@ using Polly;
 using Plugin.Ixtano.App.Processors.Base;
 using Plugin.Ixtano.App.Models;
 
-
-                     
 namespace Plugin.Ixtano.App.Processors.PayMe
 {
     /// <summary>
@@ -98,7 +96,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
         /// <param name="deliveryOrder">Доставка</param>
         private void PayMePay(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem)
         {
-            Task.Run((Action)(() =>
+            Task.Run(() =>
             {
                 try
                 {
@@ -158,18 +156,12 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                     Log.Error(exception, exception.Message);
                     deliveryOrder.SetDeliveryProblem(PluginContext.Operations, $"Не удалось провести оплату заказа: {exception.Message}");
                 }
-            }));
+            });
         }
 
         private bool PayWait(IDeliveryOrder deliveryOrder, IPaymentItem paymentItem, string receiptId)
         {
-            var retryPolicy = PolicyExtension.GetRetryPolicy();
-
-            return retryPolicy.Execute((() =>
-            {
-                var isPay = paymentItem.CheckPayMePay(deliveryOrder, receiptId);
-                return isPay;
-            }));
+            return PolicyExtension.GetRetryPolicy().Execute(() => paymentItem.CheckPayMePay(deliveryOrder, receiptId));
         }
         #endregion
 

@@ -1,6 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
+using Awesome.Iiko.ViewSession.Helpers;
 using Clients.PayMe.Enums;
 using Clients.PayMe.Extensions;
 using Plugin.Ixtano.App.Exceptions;
@@ -255,22 +257,19 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                     {
                         var header = "Для заказа номер телефона не был указан.";
                         var payLink = PluginContext.PayMeConfig.GetPayLink(resultReceipt.Id);
-                        var xElement = new System.Xml.Linq.XElement("left", new object[]
-                        {
-                            new System.Xml.Linq.XElement("split", header),
-                            new System.Xml.Linq.XElement("np"),
-                            new System.Xml.Linq.XElement("split", "QR code для оплаты:"),
-                            payLink.GetQrCode(),
-                        });
+                        var xElement = new XElement("left",
+                            new XElement("split", header),
+                            new XElement("np"),
+                            new XElement("split", "QR code для оплаты:"),
+                            payLink.GetQrCode());
                         PluginContext.Operations.Print(xElement);
                     }
 
-                    var result = new PayMePaymentCustomData()
+                    return new PayMePaymentCustomData()
                     {
                         Phone = customData?.Data?.Phone,
                         ReceiptId = resultReceipt.Id
                     };
-                    return result;
                 }
 
                 throw new PaymentActionFailedException(
@@ -315,7 +314,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
                             {
                                 try
                                 {
-                                    if (Awesome.Iiko.ViewSession.Helpers.ScreenHelper.GetScreen(
+                                    if (ScreenHelper.GetScreen(
                                             item => !item.Primary) != null)
                                     {
                                         guestQrCodeView = GuestQrCodeView.Generator() as GuestQrCodeView;
@@ -376,7 +375,7 @@ namespace Plugin.Ixtano.App.Processors.PayMe
         {
             try
             {
-                _ = order.ToDetail(Clients.PayMe.Enums.ReceiptType.PreAuthorization);
+                _ = order.ToDetail(ReceiptType.PreAuthorization);
             }
             catch (FiscalizationException e)
             {
