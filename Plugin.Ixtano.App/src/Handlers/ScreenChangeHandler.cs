@@ -32,8 +32,8 @@ namespace Plugin.Ixtano.App.Handlers
         {
             try
             {
-                CheckUnpayClick(arg);
-                CheckUnpayPayMe(arg);
+                CheckUnpaidClick(arg);
+                CheckUnpaidPayMe(arg);
             }
             catch (OperationCanceledException)
             {
@@ -45,7 +45,7 @@ namespace Plugin.Ixtano.App.Handlers
             }
         }
         
-        private void CheckUnpayClick((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
+        private void CheckUnpaidClick((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
         {
             var clickPaymentItems = arg.order.Payments.Where(item => arg.op.GetClickCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
             if (clickPaymentItems.Count > 1)
@@ -61,7 +61,7 @@ namespace Plugin.Ixtano.App.Handlers
             }
         }
 
-        private void CheckUnpayPayMe((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
+        private void CheckUnpaidPayMe((IOrder order, IPointOfSale pos, IOperationService op, IViewManager vm, INavigatingToPaymentScreenOperationContext ctx) arg)
         {
             var paymeItems = arg.order.Payments.Where(item => arg.op.GetPayMeCallCenterPaymentTypes().Any(type => type.Id == item.Type.Id)).ToList();
             if (paymeItems.Count > 1)
