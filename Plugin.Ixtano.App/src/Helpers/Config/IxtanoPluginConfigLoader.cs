@@ -3,6 +3,7 @@
  * whenever a later load differs. The last text is kept in the shared app cache. Every save is also
  * logged before the file is written.
  */
+using System;
 using LazyCache;
 using Plugin.Ixtano.App.Extensions;
 using Plugin.Ixtano.App.Models;
@@ -49,7 +50,7 @@ namespace Plugin.Ixtano.App.Helpers.Config
                     SetPrevConfig(configAsString);
                 }
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // A logging or cache failure only produces a warning, and the loaded config is
                 // still returned.
@@ -65,7 +66,7 @@ namespace Plugin.Ixtano.App.Helpers.Config
             {
                 Log.Information($"Сохранен новый конфиг: {config.ToXml()}");
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Log.Warning(ex, "Произошла незначительная ошибка при логировании сохранении конфига: {ErMsg}", ex.Message);
             }
