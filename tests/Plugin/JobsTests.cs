@@ -178,7 +178,7 @@ namespace Tests.Plugin
             var second = Pos.CreateDeliveryOrder("998901234567", Later, new[] { "Плов" }, "Click КЦ");
             WaitFor(() => harness.Services.Invoices.Count == 2);
             Harness.Pay(PluginContext.MerchantClient.GetPayLink(second.Payments[0].Sum, second.Payments[0].Id.ToString()));
-            WaitFor(() => Stored<ClickPaymentCustomData>(second, "Click КЦ") != null);
+            WaitFor(() => Stored<ClickPaymentCustomData>(second, "Click КЦ") != null && ((IDeliveryOrder)Pos.GetOrderById(second.Id)).ExpectedDeliverTime == Later);
             harness.Services.Dispose();
             Pos.RemovePayment(second, second.Payments[0]);
             Assert.Contains(Pos.Messages, m => m.Contains("Не удалось выполнить возврат средств по платежу Click"));
@@ -208,7 +208,7 @@ namespace Tests.Plugin
             var second = Pos.CreateDeliveryOrder("998901234567", Later, new[] { "Плов" }, "PayMe КЦ");
             WaitFor(() => harness.Services.SmsSent.Count == 2);
             Harness.Pay(PluginContext.PayMeConfig.GetPayLink(harness.Services.Receipts.Last().Id));
-            WaitFor(() => Stored<PayMePaymentCustomData>(second, "PayMe КЦ") != null);
+            WaitFor(() => Stored<PayMePaymentCustomData>(second, "PayMe КЦ") != null && ((IDeliveryOrder)Pos.GetOrderById(second.Id)).ExpectedDeliverTime == Later);
             harness.Services.Dispose();
             Pos.RemovePayment(second, second.Payments[0]);
             Assert.Contains(Pos.Messages, m => m.Contains("Не удалось выполнить возврат средств по чеку PayMe"));
@@ -218,7 +218,7 @@ namespace Tests.Plugin
         public void J11NewCallCenterDeliveryIsPushedBackAndMisuseIsReported()
         {
             Start();
-            var order = Pos.CreateDeliveryOrder("998901234567", Later, new[] { "Плов" }, "Click КЦ");
+            var order = Pos.CreateDeliveryOrder(null, Later, new[] { "Плов" }, "Click КЦ"); // без телефона: ожидание оплаты не переживёт тест
             Assert.Equal(Later.AddMinutes(1), ((IDeliveryOrder)Pos.GetOrderById(order.Id)).ExpectedDeliverTime);
 
             Pos.AddPayment(Pos.CreateOrder("Плов"), "PayMe КЦ");
@@ -238,7 +238,7 @@ namespace Tests.Plugin
             Assert.Contains("В заказе присутствуют не оплаченный платеж PayMe КЦ.", Pos.Popups.Single());
 
             Harness.Pay(PluginContext.PayMeConfig.GetPayLink(harness.Services.Receipts.Single().Id));
-            WaitFor(() => Stored<PayMePaymentCustomData>(order, "PayMe КЦ") != null);
+            WaitFor(() => Stored<PayMePaymentCustomData>(order, "PayMe КЦ") != null && ((IDeliveryOrder)Pos.GetOrderById(order.Id)).ExpectedDeliverTime == Later);
             Assert.True(Pos.GoToPaymentScreen(order));
         }
 
